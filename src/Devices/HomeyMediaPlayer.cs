@@ -7,6 +7,7 @@
  */
 using System;
 using SOLNOTEC.BaseClass;
+using static SOLNOTEC.Devices.HomeyState;
 
 
 namespace SOLNOTEC.Devices

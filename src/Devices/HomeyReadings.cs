@@ -10,6 +10,7 @@
 using System;
 using System.Linq;
 using SOLNOTEC.BaseClass;
+using static SOLNOTEC.Devices.HomeyState;
 
 namespace SOLNOTEC.Devices
 {

@@ -8,6 +8,7 @@
  */
 using System;
 using SOLNOTEC.BaseClass;
+using static SOLNOTEC.Devices.HomeyState;
 
 namespace SOLNOTEC.Devices
 {

@@ -124,7 +124,7 @@ namespace SOLNOTEC.Devices
 				currentMode = _friendly(modes, state);
 				var temp = State.getDouble(
 					"measure_temperature",
-					"units"
+					"value"
 				);
 				hasCurrentTemp = temp.HasValue;
 				if(temp.HasValue)
@@ -133,7 +133,7 @@ namespace SOLNOTEC.Devices
 				}
 				var hum = State.getDouble(
 					"measure_humidity",
-					"units"
+					"value"
 				);
 				hasHumidity = hum.HasValue;
 				if(hum.HasValue)
@@ -142,7 +142,7 @@ namespace SOLNOTEC.Devices
 				}
 				var sel = State.getDouble(
 					"target_temperature",
-					"units"
+					"value"
 				);
 				if(sel.HasValue)
 				{

@@ -364,7 +364,7 @@ namespace SOLNOTEC.Devices {
 
             if (!tryHeaders(http)) return null;
 
-            String s = http.getString(SOLNOTECHomey.managerUri, 1);
+            String s = http.getString("/manager/devices/device", 1);
 
             if (!http.Answered)     return null;
             if (http.Status == 401 || http.Status == 403) { onInvalidToken?.Invoke(); return false; }
@@ -432,7 +432,7 @@ namespace SOLNOTEC.Devices {
             onConsole?.Invoke("SOLNOTECHomey.friendlyName");
 
             try {
-                var names = http.getString("/api/manager/system/name", 1);
+                var names = http.getString("/manager/system/name", 1);
 
                 if (!http.Succeeded || String.IsNullOrEmpty(names))     return;
 
@@ -530,7 +530,7 @@ namespace SOLNOTEC.Devices {
         List<IHomeyDevice> getCachedDevices(String id)
         {
             lock (this.hydrateLock) {
-                return this.Devices.Values.Where(x => x.Device.ID == id).ToList();
+                return this.Devices.Values.Where(x => x.DeviceId == id).ToList();
             }
         }
 
@@ -695,7 +695,7 @@ namespace SOLNOTEC.Devices {
                 }
 
                 // Both IDs are escaped so characters such as '/' can't change the route.
-                String route = $"{managerUri}/device/{Uri.EscapeDataString(hc.deviceId)}/capability/{Uri.EscapeDataString(hc.capability)}";
+                String route = $"/manager/devices/device/{Uri.EscapeDataString(hc.deviceId)}/capability/{Uri.EscapeDataString(hc.capability)}";
 
                 http.putString(route, json.ToString(Formatting.None), null, "application/json");
 
@@ -927,7 +927,7 @@ namespace SOLNOTEC.Devices {
                     return;
                 }
 
-                String targetId = uri.Substring(13);
+                String targetId = uri.Substring((managerUri + "/device/").Length);
                 var hdevs = getCachedDevices(targetId);
 
                 if (hdevs.Count == 0) {
@@ -1000,7 +1000,7 @@ namespace SOLNOTEC.Devices {
             onConsole?.Invoke("SOLNOTECHomey.refetchCached");
 
             if (this.isDisposing) return;
-            String s = http.getString(SOLNOTECHomey.managerUri, 1);
+            String s = http.getString("/manager/devices/device", 1);
 
             List<HomeyState> states = http.Succeeded ? tryBodies(s) : null;
 

@@ -186,7 +186,7 @@ namespace SOLNOTEC.License
 			var tries = new string[] { SOLNOTEC.Support.SOLNOTECVersions.cController, SOLNOTEC.Support.SOLNOTECVersions.cDevice };
 			foreach(var search in tries)
 			{
-				M = System.Text.RegularExpressions.Regex.Match(home ?? string.Empty, System.Text.RegularExpressions.Regex.Escape(search) + @"%v((\d+)[.](\d+))");
+				M = System.Text.RegularExpressions.Regex.Match(home ?? string.Empty, System.Text.RegularExpressions.Regex.Escape(search) + @"v((\d+)[.](\d+))");
 				if(M.Success) { break; }
 			}
 			return M;
@@ -218,7 +218,7 @@ namespace SOLNOTEC.License
 			onConsole?.Invoke("SOLNOTECLicenseFiles.clearFolder folder=" + folder + "");
 			try
 			{
-				string[] flags = SOLNOTECFile.List(folder, SOLNOTECLicensePaths.cSep + "*");
+				string[] flags = SOLNOTECFile.List(folder, "*" + SOLNOTECLicensePaths.cSep + "*");
 				foreach(var name in flags)
 				{ delete(folder, name); }
 			}
@@ -380,7 +380,7 @@ namespace SOLNOTEC.License
 			var list = new System.Collections.Generic.List<SOLNOTEC.License.SkuKey>();
 			try
 			{
-				string[] flags = SOLNOTECFile.List(folder, SOLNOTECLicensePaths.cSep + "*");
+				string[] flags = SOLNOTECFile.List(folder, "*" + SOLNOTECLicensePaths.cSep + "*");
 				foreach(var name in flags)
 				{ list.Add(parse(name)); }
 			}
