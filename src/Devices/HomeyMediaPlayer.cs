@@ -55,6 +55,12 @@ namespace SOLNOTEC.Devices
 
         public SOLNOTECBaseDevice Device => this;
 
+        public override string ToString()
+        {
+            return
+                $"media {ID} {Name} state={state} title={title} artist={show} album={album} available={isAvailable}";
+        }
+
         public void update()
         {
             onConsole?.Invoke(opHomeyMediaUpdateFailed + ID);
