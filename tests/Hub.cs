@@ -33,10 +33,10 @@ namespace SOLNOTEC.Tests
 
         public string Address => "127.0.0.1:" + Port;
 
-        public void Start(int port = 0)
+        public void Start(int port = 0, string token = Token)
         {
             var info = new ProcessStartInfo("node") { RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (string a in new[] { Path.Combine(Root, "stubs/homey/server.js"), "--port", port.ToString(), "--token", Token, File }) info.ArgumentList.Add(a);
+            foreach (string a in new[] { Path.Combine(Root, "stubs/homey/server.js"), "--port", port.ToString(), "--token", token, File }) info.ArgumentList.Add(a);
             node = Process.Start(info);
             node.OutputDataReceived += (s, e) => { if (e.Data != null) Lines.Enqueue(e.Data); };
             node.BeginOutputReadLine();

@@ -907,11 +907,10 @@ namespace SOLNOTEC.Devices {
                     JObject jDevice = body as JObject;
                     String id = jDevice != null ? (String)jDevice["id"] ?? String.Empty : String.Empty;
 
-                    // A create for an ID that is already cached only marks those devices
-                    // unavailable; nothing is refetched here.
+                    // A create for an ID that is already cached first marks those devices
+                    // unavailable; the refetch below then adds the device or brings it back.
                     if (evt == "device.create" && id != String.Empty) {
                         foreach (IHomeyDevice hdev in getCachedDevices(id)) bounce(hdev);
-                        return;
                     }
                     if (evt == "device.update" && id != String.Empty) {
                         updateDevice(getCachedDevices(id), HomeyState.parse(jDevice));

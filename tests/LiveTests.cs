@@ -1,0 +1,135 @@
+// Live changes over socket.io through SOLNOTECHomey and the stand-in hub, reconnection, and the
+// branches of todoProcessUpdate.
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using SOLNOTEC.Devices;
+using SOLNOTEC.Support;
+using Xunit;
+using static SOLNOTEC.Tests.Hub;
+
+namespace SOLNOTEC.Tests
+{
+    public class LiveTests
+    {
+        static readonly JObject Light = Dev("l", "light", "onoff", false, "onoff.b", false, "measure_power", 2);
+        static readonly JObject Plug = Dev("p", "socket", "onoff", true);
+
+        static object Private(object o, string name, params object[] args)
+        {
+            const BindingFlags all = BindingFlags.NonPublic | BindingFlags.Instance;
+            return args.Length == 0 ? o.GetType().GetField(name, all).GetValue(o) : o.GetType().GetMethod(name, all).Invoke(o, args);
+        }
+
+        [Fact]
+        public void AValueReachesEveryDeviceOfItsHubDevice()
+        {
+            using var hub = new Hub(Light);
+            using var r = Recorder.Linked(hub);
+            var light = (JObject)Light.DeepClone();
+            light["capabilitiesObj"]["measure_power"]["value"] = 9;
+            hub.Write(light);
+            Wait.Until(() => r.Device<HomeyReadings>("l:readings").powerMeter.power == 9);
+            Assert.Equal(new[] { "update l", "update l:b", "update l:readings" }, r.Events.Where(e => e.StartsWith("update")).TakeLast(3));
+            r.Device<HomeyLight>("l").setOn();
+            Wait.Until(() => r.Device<HomeyLight>("l").isOn);
+        }
+
+        [Fact]
+        public void DevicesFollowRenameCreateAndDelete()
+        {
+            using var hub = new Hub(Light, Plug);
+            using var r = Recorder.Linked(hub);
+            var plug = r.Device<HomeyRelay>("p");
+            var renamed = (JObject)Light.DeepClone();
+            renamed["name"] = "Lamp";
+            hub.Write(renamed);
+            Wait.Until(() => r.Device<HomeyRelay>("l:b").Name == "Lamp B" && !plug.isAvailable);
+            Assert.Equal("Lamp Events", r.Device<HomeyReadings>("l:readings").Name);
+            hub.Write(renamed, Plug, Dev("n", "socket", "onoff", true));
+            Wait.Until(() => r.Saw("add n") && plug.isAvailable);
+            Assert.Same(plug, r.Device<HomeyRelay>("p"));
+            hub.Write(renamed, Dev("p", "light", "onoff", true, "dim", 1), Dev("n", "socket", "onoff", true));
+            Wait.Until(() => r.Events.Count(e => e == "add p") == 2);
+            Assert.False(plug.isAvailable);
+            Assert.Equal(1, r.Device<HomeyLight>("p").I);
+            Assert.Equal(1, hub.Lines.Count(l => l.EndsWith("/device/n")));
+        }
+
+        [Fact]
+        public void TheDriverReconnectsWhenTheHubReturns()
+        {
+            using var hub = new Hub(Plug);
+            using var r = Recorder.Linked(hub);
+            var plug = r.Device<HomeyRelay>("p");
+            hub.Stop();
+            Wait.Until(() => !r.Homey.isOnline && !plug.isAvailable);
+            hub.Start(hub.Port);
+            Wait.Until(() => r.Homey.isOnline && plug.isAvailable, SOLNOTECHomey.reopenSeconds + 15);
+            hub.WaitLine("subscribe ");
+            plug.setOpen();
+            Wait.Until(() => !plug.isOn);
+            hub.Stop();
+            hub.Start(hub.Port, "revoked");
+            Wait.Until(() => r.Saw("invalid token"), SOLNOTECHomey.reopenSeconds + 15);
+        }
+
+        [Fact]
+        public void ARefusedNamespaceIsHandledAsAClose()
+        {
+            using var hub = new Hub(Plug);
+            using var r = Recorder.Linked(hub);
+            ((SOLNOTECSocketIO)Private(r.Homey, "socketObject")).Join("/client-other");
+            Wait.Until(() => r.Saw("error SOLNOTECHomey.todoRefused: /client-other"));
+            Assert.False(r.Homey.isOnline);
+            Assert.False(r.Device<HomeyRelay>("p").isAvailable);
+        }
+
+        [Fact]
+        public void NothingFiresAfterDispose()
+        {
+            using var hub = new Hub(Plug);
+            var log = new ConcurrentQueue<string>();
+            var r = Recorder.Linked(hub);
+            r.Homey.setConsole(log.Enqueue);
+            r.Device<HomeyRelay>("p").setOpen();
+            Wait.Until(() => !r.Device<HomeyRelay>("p").isOn);
+            Assert.Contains(log, l => l.StartsWith("SOLNOTECSocketIO.packet 2"));
+            Assert.Contains(log, l => l.StartsWith("HomeyRelay: update p"));
+            r.Dispose();
+            int seen = r.Events.Count;
+            hub.Write(Dev("n", "socket", "onoff", true), Plug);
+            Thread.Sleep(1000);
+            Assert.Equal(seen, r.Events.Count);
+            Assert.False(r.Homey.Link(hub.Address, Token));
+        }
+
+        [Fact]
+        public void ProcessUpdateBranches()
+        {
+            using var hub = new Hub(Light, Plug);
+            using var r = Recorder.Linked(hub);
+            var errors = new ConcurrentQueue<string>();
+            r.Homey.onException = (where, e) => errors.Enqueue(where);
+            object http = Private(r.Homey, "homeyLiveArea");
+            void process(string uri, string evt, object body) => Private(r.Homey, "todoProcessUpdate", new JArray(uri, new JArray(evt, JToken.FromObject(body))).ToString(), http);
+
+            Private(r.Homey, "todoProcessUpdate", "[bad", http);
+            Assert.Equal(new[] { "SOLNOTECHomey.todoProcessUpdate" }, errors);
+            int seen = r.Events.Count;
+            process("homey:manager:devices/device/p", "capability.value", new { value = false });
+            process("homey:manager:devices/device/p", "device.unknown", new { });
+            process("homey:manager:devices", "other.event", new { });
+            Assert.Equal(seen, r.Events.Count);
+
+            var plug = r.Device<HomeyRelay>("p");
+            process("homey:manager:devices", "device.create", new { id = "p" });
+            Assert.False(plug.isAvailable);
+            Wait.Until(() => plug.isAvailable);
+
+        }
+    }
+}
