@@ -1,6 +1,6 @@
 /*
- * An SDK device that shows a button-list device as a list: it keeps the owner and the device, and
- * builds the list through newList, which a subclass may override.
+ * An SDK device that shows a button-list device as a list: it keeps the owner and the device, logs
+ * through the device's console, and builds the list through newList, which a subclass may override.
  */
 using System;
 using SOLNOTEC.BaseClass;
@@ -26,6 +26,8 @@ namespace SOLNOTEC.SDK.Device
             _owner = owner;
             _device = device;
             _dyDevice = new CPLLCSDKDynamicDevice(device);
+            // Logs through the device's console, so that newList can log too.
+            onConsole = device.onConsole;
             // A virtual call: a subclass's override builds its own kind of list.
             _list = newList(item, number);
         }
