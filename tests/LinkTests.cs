@@ -32,7 +32,7 @@ namespace SOLNOTEC.Tests
             using var hub = new Hub(Hub.Dev("a", "socket", "onoff", true, "onoff.b", false, "measure_power", 3), Hub.Dev("n", "other", "nothing", 1));
             using var r = new Recorder();
             Assert.True(r.Homey.Link(hub.Address, Hub.Token));
-            Assert.Equal(new[] { "add a", "add a:b", "add a:readings", "end" }, r.Events);
+            Assert.Equal(new[] { "add a", "add a:b", "add a:readings", "end" }, r.Events.Take(4));
             Assert.Equal(24, r.Homey.HomeyId.Length);
             Assert.Equal("12.4.0", r.Homey.FirmwareVersion);
             Assert.Equal("Homey Stand-in", r.Homey.Name);

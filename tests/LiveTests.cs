@@ -31,8 +31,10 @@ namespace SOLNOTEC.Tests
             using var r = Recorder.Linked(hub);
             var light = (JObject)Light.DeepClone();
             light["capabilitiesObj"]["measure_power"]["value"] = 9;
+            int updates = r.Events.Count;
             hub.Write(light);
-            Wait.Until(() => r.Device<HomeyReadings>("l:readings").powerMeter.power == 9);
+            Wait.Until(() => r.Events.Count == updates + 3);
+            Assert.Equal(9, r.Device<HomeyReadings>("l:readings").powerMeter.power);
             Assert.Equal(new[] { "update l", "update l:b", "update l:readings" }, r.Events.Where(e => e.StartsWith("update")).TakeLast(3));
             r.Device<HomeyLight>("l").setOn();
             Wait.Until(() => r.Device<HomeyLight>("l").isOn);
@@ -47,8 +49,7 @@ namespace SOLNOTEC.Tests
             var renamed = (JObject)Light.DeepClone();
             renamed["name"] = "Lamp";
             hub.Write(renamed);
-            Wait.Until(() => r.Device<HomeyRelay>("l:b").Name == "Lamp B" && !plug.isAvailable);
-            Assert.Equal("Lamp Events", r.Device<HomeyReadings>("l:readings").Name);
+            Wait.Until(() => r.Device<HomeyRelay>("l:b").Name == "Lamp B" && r.Device<HomeyReadings>("l:readings").Name == "Lamp Events" && !plug.isAvailable);
             hub.Write(renamed, Plug, Dev("n", "socket", "onoff", true));
             Wait.Until(() => r.Saw("add n") && plug.isAvailable);
             Assert.Same(plug, r.Device<HomeyRelay>("p"));
@@ -56,6 +57,7 @@ namespace SOLNOTEC.Tests
             Wait.Until(() => r.Events.Count(e => e == "add p") == 2);
             Assert.False(plug.isAvailable);
             Assert.Equal(1, r.Device<HomeyLight>("p").I);
+            Wait.Until(() => hub.Lines.Any(l => l.EndsWith("/device/n")));
             Assert.Equal(1, hub.Lines.Count(l => l.EndsWith("/device/n")));
         }
 
@@ -83,9 +85,7 @@ namespace SOLNOTEC.Tests
             using var hub = new Hub(Plug);
             using var r = Recorder.Linked(hub);
             ((SOLNOTECSocketIO)Private(r.Homey, "socketObject")).Join("/client-other");
-            Wait.Until(() => r.Saw("error SOLNOTECHomey.todoRefused: /client-other"));
-            Assert.False(r.Homey.isOnline);
-            Assert.False(r.Device<HomeyRelay>("p").isAvailable);
+            Wait.Until(() => r.Saw("error SOLNOTECHomey.todoRefused: /client-other") && !r.Homey.isOnline && !r.Device<HomeyRelay>("p").isAvailable);
         }
 
         [Fact]
