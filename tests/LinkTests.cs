@@ -119,7 +119,7 @@ namespace SOLNOTEC.Tests
                         c.Response.Close();
                     }
                 }
-                catch (HttpListenerException) { }
+                catch (Exception) { }
             }).Start();
             using var r = new Recorder();
             Assert.Equal(retried, r.Homey.Link("127.0.0.1:" + port, Hub.Token, waitForServer: true));

@@ -126,10 +126,11 @@ namespace SOLNOTEC.Tests
             Assert.Equal(seen, r.Events.Count);
 
             var plug = r.Device<HomeyRelay>("p");
+            var availability = new ConcurrentQueue<bool>();
+            r.Homey.onUpdate = (d) => { if (d == plug) availability.Enqueue(d.isAvailable); };
             process("homey:manager:devices", "device.create", new { id = "p" });
-            Assert.False(plug.isAvailable);
-            Wait.Until(() => plug.isAvailable);
-
+            Wait.Until(() => availability.Count == 2);
+            Assert.Equal(new[] { false, true }, availability);
         }
     }
 }

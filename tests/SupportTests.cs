@@ -146,13 +146,14 @@ namespace SOLNOTEC.Tests
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var held = new ConcurrentQueue<TcpClient>();
-            var server = new Thread(() => { try { while (true) held.Enqueue(listener.AcceptTcpClient()); } catch (SocketException) { } });
+            var server = new Thread(() => { try { while (true) held.Enqueue(listener.AcceptTcpClient()); } catch (Exception) { } });
             server.Start();
             using var http = new SOLNOTECHttp(false, true);
             http.Link("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, 1, "application/json");
             Assert.Null(http.getString("/x", 2));
             Assert.False(http.Answered);
             Assert.Equal("timed out", http.NoAnswerReason);
+            Wait.Until(() => held.Count >= 2);
             Assert.Equal(2, held.Count);
             listener.Stop();
             server.Join();
