@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Text;
@@ -156,15 +157,16 @@ namespace SOLNOTEC.Support
                 onConsole?.Invoke("SOLNOTECSocketIO.run " + address);
                 await ws.ConnectAsync(new Uri(address), cts.Token);
                 var buffer = new byte[8192];
-                var text = new StringBuilder();
+                var bytes = new MemoryStream();
                 while (true)
                 {
                     WebSocketReceiveResult result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token);
                     if (result.MessageType == WebSocketMessageType.Close) break;
-                    text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    // A character can be split between frames, so the message is decoded whole.
+                    bytes.Write(buffer, 0, result.Count);
                     if (!result.EndOfMessage) continue;
-                    string message = text.ToString();
-                    text.Clear();
+                    string message = Encoding.UTF8.GetString(bytes.GetBuffer(), 0, (int)bytes.Length);
+                    bytes.SetLength(0);
                     if (!engine(ws, cts, message)) break;
                 }
             }
