@@ -59,8 +59,10 @@ namespace SOLNOTEC.Support
         /// </summary>
         public string getString(string route, int tries)
         {
-            string body = send(new HttpRequestMessage(HttpMethod.Get, baseUrl + route));
-            for (int i = 1; i < tries && !Answered; ++i) body = send(new HttpRequestMessage(HttpMethod.Get, baseUrl + route));
+            string body;
+            int tried = 0;
+            do body = send(new HttpRequestMessage(HttpMethod.Get, baseUrl + route));
+            while (!Answered && ++tried < tries);
             return body;
         }
 

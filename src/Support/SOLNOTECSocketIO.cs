@@ -140,11 +140,14 @@ namespace SOLNOTEC.Support
             lock (sync) ws = socket;
             if (ws == null) return;
             onConsole?.Invoke("SOLNOTECSocketIO.send " + text);
-            try
-            {
-                lock (sendLock) ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes("4" + text)), WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
-            }
+            try { write(ws, "4" + text, CancellationToken.None); }
             catch (Exception ex) { onConsole?.Invoke("SOLNOTECSocketIO.send failed: " + ex.Message); }
+        }
+
+        /// <summary>Sends one Engine.IO message, one at a time.</summary>
+        private void write(ClientWebSocket ws, string message, CancellationToken token)
+        {
+            lock (sendLock) ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, token).GetAwaiter().GetResult();
         }
 
         private async Task run(ClientWebSocket ws, CancellationTokenSource cts)
@@ -210,7 +213,7 @@ namespace SOLNOTEC.Support
                 {
                     await Task.Delay(interval, cts.Token);
                     if (Environment.TickCount64 - lastPong > interval + timeout) { ws.Abort(); return; }
-                    lock (sendLock) ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes("2")), WebSocketMessageType.Text, true, cts.Token).GetAwaiter().GetResult();
+                    write(ws, "2", cts.Token);
                 }
             }
             catch (Exception) { /* the receive loop reports the end */ }
