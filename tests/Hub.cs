@@ -85,6 +85,13 @@ namespace SOLNOTEC.Tests
 
     public static class Wait
     {
+        /// <summary>
+        /// Tests block pool threads while they wait, and the pool adds threads only slowly, so a
+        /// timer or socket callback could come late; enough threads from the start keep them on time.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void EnoughPoolThreads() => ThreadPool.SetMinThreads(32, 32);
+
         public static void Until(Func<bool> condition, int seconds = 15)
         {
             var clock = Stopwatch.StartNew();

@@ -33,9 +33,9 @@ namespace SOLNOTEC.Tests
             light["capabilitiesObj"]["measure_power"]["value"] = 9;
             int updates = r.Events.Count;
             hub.Write(light);
-            Wait.Until(() => r.Events.Count == updates + 3);
+            Wait.Until(() => r.Events.Count >= updates + 3);
             Assert.Equal(9, r.Device<HomeyReadings>("l:readings").powerMeter.power);
-            Assert.Equal(new[] { "update l", "update l:b", "update l:readings" }, r.Events.Where(e => e.StartsWith("update")).TakeLast(3));
+            Assert.Equal(new[] { "update l", "update l:b", "update l:readings" }, r.Events.Skip(updates));
             r.Device<HomeyLight>("l").setOn();
             Wait.Until(() => r.Device<HomeyLight>("l").isOn);
         }

@@ -98,6 +98,7 @@ namespace SOLNOTEC.Tests
             Assert.False(queue.TryEnqueue(3));
             queue.Stop(false);
             gate.Set();
+            Wait.Until(() => seen.Count >= 2);
             Thread.Sleep(200);
             Assert.Equal(new[] { -1, 0 }, seen);
         }
@@ -106,12 +107,13 @@ namespace SOLNOTEC.Tests
         public void TimerCallsOnceAfterItsDelayUnlessDisposed()
         {
             int calls = 0, cancelled = 0;
-            using var once = new SOLNOTECTimer(() => Interlocked.Increment(ref calls), 0.2, false, false);
+            long firedAt = 0;
             var disposed = new SOLNOTECTimer(() => Interlocked.Increment(ref cancelled), 0.2, false, false);
             disposed.Dispose();
-            Thread.Sleep(100);
-            Assert.Equal(0, calls);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            using var once = new SOLNOTECTimer(() => { firedAt = clock.ElapsedMilliseconds; Interlocked.Increment(ref calls); }, 0.2, false, false);
             Wait.Until(() => calls == 1);
+            Assert.True(firedAt >= 190, "fired after " + firedAt + " ms");
             Thread.Sleep(300);
             Assert.Equal(1, calls);
             Assert.Equal(0, cancelled);
@@ -142,21 +144,27 @@ namespace SOLNOTEC.Tests
         [Fact]
         public void HttpTriesAgainOnlyWhileNoAnswerComes()
         {
-            // A server that takes each connection and never answers.
+            // A server that is never accepted from, so no answer comes; each try logs its request.
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var held = new ConcurrentQueue<TcpClient>();
-            var server = new Thread(() => { try { while (true) held.Enqueue(listener.AcceptTcpClient()); } catch (Exception) { } });
-            server.Start();
+            var tries = new ConcurrentQueue<string>();
             using var http = new SOLNOTECHttp(false, true);
+            http.onConsole = tries.Enqueue;
             http.Link("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, 1, "application/json");
             Assert.Null(http.getString("/x", 2));
             Assert.False(http.Answered);
             Assert.Equal("timed out", http.NoAnswerReason);
-            Wait.Until(() => held.Count >= 2);
-            Assert.Equal(2, held.Count);
+            Assert.Equal(2, tries.Count);
             listener.Stop();
-            server.Join();
+
+            using var hub = new Hub();
+            using var answered = new SOLNOTECHttp(false, true);
+            answered.onConsole = tries.Enqueue;
+            answered.Link("http://" + hub.Address + "/api", 5, "application/json");
+            tries.Clear();
+            Assert.NotNull(answered.getString("/manager/devices/device", 3));
+            Assert.Equal(401, answered.Status);
+            Assert.Single(tries);
         }
     }
 }
