@@ -80,6 +80,30 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
+        public void ARelinkWhileARefetchWaitsStillFollowsTheHub()
+        {
+            using var hub = new Hub(Plug);
+            using var r = Recorder.Linked(hub);
+            var log = new ConcurrentQueue<string>();
+            r.Homey.setConsole(log.Enqueue);
+            using var held = new ManualResetEventSlim();
+            using var go = new ManualResetEventSlim();
+            r.Homey.onUpdate = (d) => { if (!held.IsSet) { held.Set(); go.Wait(); } };
+            hub.Write(Dev("p", "socket", "onoff", false));
+            held.Wait();
+            int asked = log.Count(l => l.StartsWith("SOLNOTECHomey.beginProcess"));
+            hub.Stop();
+            hub.Start(hub.Port);
+            Wait.Until(() => log.Count(l => l.StartsWith("SOLNOTECHomey.beginProcess")) > asked, SOLNOTECHomey.reopenSeconds + 15);
+            Assert.True(r.Homey.Link(hub.Address, Token));
+            go.Set();
+            r.Homey.onUpdate = null;
+            Wait.Until(() => hub.Lines.Any(l => l.EndsWith("/device/p")));
+            hub.Write(Plug, Dev("n", "socket", "onoff", true));
+            Wait.Until(() => r.Saw("add n"));
+        }
+
+        [Fact]
         public void ARefusedNamespaceIsHandledAsAClose()
         {
             using var hub = new Hub(Plug);

@@ -188,6 +188,8 @@ namespace SOLNOTEC.Devices {
             this.homeyLiveArea     = null;
             this.isConnected       = false;
             this.isHelloDone       = false;
+            // The stopped queue drops a refetch that was waiting, so none is waiting any more.
+            this.isStateQueued     = false;
 
             // Now we can do a proper teardown without locking.
 
