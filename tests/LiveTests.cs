@@ -138,7 +138,7 @@ namespace SOLNOTEC.Tests
             using var r = Recorder.Linked(hub);
             var errors = new ConcurrentQueue<string>();
             r.Homey.onException = (where, e) => errors.Enqueue(where);
-            object http = Private(r.Homey, "homeyLiveArea");
+            object http = Private(r.Homey, "liveHttp");
             void process(string uri, string evt, object body) => Private(r.Homey, "todoProcessUpdate", new JArray(uri, new JArray(evt, JToken.FromObject(body))).ToString(), http);
 
             Private(r.Homey, "todoProcessUpdate", "[bad", http);

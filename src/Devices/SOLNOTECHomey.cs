@@ -41,17 +41,17 @@ namespace SOLNOTEC.Devices {
         /// Client for logins and full device refetches, with the longer timeout; flush and
         /// refetchCached only act if the client they were given is still this one.
         /// </summary>
-        private SOLNOTECHttp homeyLiveArea;
+        private SOLNOTECHttp liveHttp;
         /// <summary>
         /// Client used only by the command queue to send capability changes.
         /// </summary>
-        private SOLNOTECHttp homeyCheckArea;
+        private SOLNOTECHttp commandHttp;
         private SOLNOTECSocketIO socketObject;
         private PCQueue<String> stateUpdateQueue;
         private PCQueue<HomeyCommand> commandSetQueue;
         private SOLNOTECTimer retryTimer;
-        private SOLNOTECTimer recheckTimer;
-        private SOLNOTECTimer refreshTimer;
+        private SOLNOTECTimer reopenTimer;
+        private SOLNOTECTimer refetchTimer;
 
         /// <summary>
         /// True while a refetch request is waiting in stateUpdateQueue, so several requests in a
@@ -65,43 +65,44 @@ namespace SOLNOTEC.Devices {
         private volatile bool isDisposing;
         private volatile bool isConnected;
         /// <summary>
-        /// Set by a successful tryLogin and cleared by dispose; once set, retrierCache stops
+        /// Set by a successful tryLogin and cleared by dispose; once set, retryLogin stops
         /// retrying.
         /// </summary>
-        private volatile bool isHelloDone;
+        private volatile bool isLoggedIn;
 
         /// <summary>
-        /// Makes Link, Dispose and retrierCache run one at a time, so a login never runs while the
+        /// Makes Link, Dispose and retryLogin run one at a time, so a login never runs while the
         /// connection is being replaced.
         /// </summary>
-        private readonly Object addLock     = new Object();
+        private readonly Object linkLock    = new Object();
         /// <summary>
-        /// Guards socketObject and pipeSID, which socket callbacks read from other threads.
+        /// Guards socketObject and clientNamespace, which socket callbacks read from other
+        /// threads.
         /// </summary>
         private readonly Object socketLock  = new Object();
         /// <summary>
         /// Guards the Devices dictionary; readers take snapshot lists so they can loop without
         /// holding it.
         /// </summary>
-        private readonly Object hydrateLock = new Object();
+        private readonly Object devicesLock = new Object();
         /// <summary>
         /// Makes the flush passes run one at a time, so two refetches can't merge device lists at
         /// once.
         /// </summary>
-        private readonly Object refreshLock = new Object();
+        private readonly Object flushLock   = new Object();
 
         /// <summary>
         /// IDs already announced through onAdd, locked on itself; an ID is removed only when its
         /// device is replaced, so onAdd fires once per device object.
         /// </summary>
         private readonly HashSet<String> addedDeviceIDs = new HashSet<String>();
-        private readonly HashSet<String> unsyncSet      = new HashSet<String>();
+        private readonly HashSet<String> subscribedUris = new HashSet<String>();
 
-        private String pipeSID      = String.Empty;
-        private Int32  currentRetry = SOLNOTECHomey.retrySeconds;
-        private String token        = String.Empty;
-        private String homeyId      = String.Empty;
-        private String name         = String.Empty;
+        private String clientNamespace = String.Empty;
+        private Int32  currentRetry    = SOLNOTECHomey.retrySeconds;
+        private String token           = String.Empty;
+        private String homeyId         = String.Empty;
+        private String name            = String.Empty;
         private Dictionary<String,IHomeyDevice> devices = new Dictionary<String,IHomeyDevice>();
 
         public String Token { get { return this.token; }}
@@ -132,7 +133,7 @@ namespace SOLNOTEC.Devices {
         }
 
         /// <summary>
-        /// Sets isDisposing before taking addLock, so a Link or retry already running finishes or
+        /// Sets isDisposing before taking linkLock, so a Link or retry already running finishes or
         /// exits before the teardown. Errors are reported through onException and never thrown.
         /// </summary>
         public override void Dispose()
@@ -141,7 +142,7 @@ namespace SOLNOTEC.Devices {
             try {
                 this.isDisposing = true;
 
-                lock (this.addLock) {
+                lock (this.linkLock) {
                     dispose();
                 }
 
@@ -170,24 +171,24 @@ namespace SOLNOTEC.Devices {
             }
 
             SOLNOTECTimer    retry   = this.retryTimer;
-            SOLNOTECTimer    recheck = this.recheckTimer;
-            SOLNOTECTimer    refresh = this.refreshTimer;
+            SOLNOTECTimer    reopen  = this.reopenTimer;
+            SOLNOTECTimer    refetch = this.refetchTimer;
 
             PCQueue<String>       stateQueue   = this.stateUpdateQueue;
             PCQueue<HomeyCommand> commandQueue = this.commandSetQueue;
 
-            SOLNOTECHttp home = this.homeyCheckArea;
-            SOLNOTECHttp live = this.homeyLiveArea;
+            SOLNOTECHttp command = this.commandHttp;
+            SOLNOTECHttp live    = this.liveHttp;
 
             this.retryTimer        = null;
-            this.recheckTimer      = null;
-            this.refreshTimer      = null;
+            this.reopenTimer       = null;
+            this.refetchTimer      = null;
             this.stateUpdateQueue  = null;
             this.commandSetQueue   = null;
-            this.homeyCheckArea    = null;
-            this.homeyLiveArea     = null;
+            this.commandHttp       = null;
+            this.liveHttp          = null;
             this.isConnected       = false;
-            this.isHelloDone       = false;
+            this.isLoggedIn        = false;
             // The stopped queue drops a refetch that was waiting, so none is waiting any more.
             this.isStateQueued     = false;
 
@@ -196,15 +197,15 @@ namespace SOLNOTEC.Devices {
             if (retry  != null)  retry.Dispose();
             // Timers go first so none can fire during the rest of the teardown; the queues stop
             // before the HTTP clients that their handlers use are disposed.
-            if (recheck!= null)  recheck.Dispose();
-            if (refresh!= null)  refresh.Dispose();
+            if (reopen!= null)  reopen.Dispose();
+            if (refetch!= null)  refetch.Dispose();
 
             if (io != null)           io.Dispose();
 
             if (stateQueue != null)                stateQueue.Stop(false);
             if (commandQueue != null)              commandQueue.Stop(false);
 
-            if (home != null)                      home.Dispose();
+            if (command != null)                   command.Dispose();
             if (live != null)                      live.Dispose();
         }
 
@@ -221,10 +222,10 @@ namespace SOLNOTEC.Devices {
             SOLNOTECSocketIO io = this.socketObject;
             if (io != null) io.onConsole = console;
 
-            SOLNOTECHttp home = this.homeyCheckArea;
-            if (home != null) home.onConsole = console;
+            SOLNOTECHttp command = this.commandHttp;
+            if (command != null) command.onConsole = console;
 
-            SOLNOTECHttp live = this.homeyLiveArea;
+            SOLNOTECHttp live    = this.liveHttp;
             if (live != null) live.onConsole = console;
 
             List<IHomeyDevice> all = getCachedDevices();
@@ -296,7 +297,7 @@ namespace SOLNOTEC.Devices {
             onConsole?.Invoke($"SOLNOTECHomey.Link {host} {waitForServer}");
 
             try {
-                lock (this.addLock) {
+                lock (this.linkLock) {
                     if (this.isDisposing)                             return false;
 
                     dispose();
@@ -309,31 +310,31 @@ namespace SOLNOTEC.Devices {
                     if (this.Address == String.Empty) { onInvalidIP?.Invoke();   return false; }
                     if (this.Token == String.Empty)   { onInvalidToken?.Invoke(); return false; }
 
-                    SOLNOTECHttp liveArea      = make(this.Address, this.Token, SOLNOTECHomey.checkSeconds * 3);
-                    SOLNOTECHttp checkArea     = make(this.Address, this.Token, SOLNOTECHomey.reopenSeconds);
+                    SOLNOTECHttp liveHttp     = make(this.Address, this.Token, SOLNOTECHomey.checkSeconds * 3);
+                    SOLNOTECHttp commandHttp  = make(this.Address, this.Token, SOLNOTECHomey.reopenSeconds);
 
                     // Each queue handler holds its own client, so work queued under an earlier
                     // Link goes only to that Link's clients, which dispose has already closed.
                     PCQueue<HomeyCommand> setQueue    = new PCQueue<HomeyCommand>("SOLNOTECHomey.commandSetQueue", ThreadPriority.Normal, 100);
-                    PCQueue<String>       updateQueue = new PCQueue<String>("SOLNOTECHomey.commandSetQueue", ThreadPriority.Normal, 500);
+                    PCQueue<String>       updateQueue = new PCQueue<String>("SOLNOTECHomey.stateUpdateQueue", ThreadPriority.Normal, 500);
 
-                    setQueue.onDequeued       = (HomeyCommand cmd) => { todoSetState(cmd, checkArea); };
-                    updateQueue.onDequeued    = (String s) => { todoProcessUpdate(s, liveArea); };
+                    setQueue.onDequeued       = (HomeyCommand cmd) => { todoSetState(cmd, commandHttp); };
+                    updateQueue.onDequeued    = (String s) => { todoProcessUpdate(s, liveHttp); };
 
-                    this.homeyCheckArea       = checkArea;
-                    this.homeyLiveArea        = liveArea;
+                    this.commandHttp          = commandHttp;
+                    this.liveHttp             = liveHttp;
                     this.commandSetQueue      = setQueue;
                     this.stateUpdateQueue     = updateQueue;
 
                     // Cached devices from an earlier connection show as unavailable until the new
                     // device list brings them back.
-                    foreach (IHomeyDevice dev in getCachedDevices()) bounce(dev);
+                    foreach (IHomeyDevice dev in getCachedDevices()) markUnavailable(dev);
 
-                    // Runs while addLock is held, so Dispose can't clear the clients during the
+                    // Runs while linkLock is held, so Dispose can't clear the clients during the
                     // first login.
-                    bool? isYet = tryLogin();
+                    bool? loggedIn = tryLogin();
 
-                    switch (isYet) {
+                    switch (loggedIn) {
                         case true:                          return true;
                         case false:                         return false;
                         case null when !waitForServer:      onInvalidIP?.Invoke();    return false;
@@ -360,7 +361,7 @@ namespace SOLNOTEC.Devices {
         private bool? tryLogin() {
             onConsole?.Invoke("SOLNOTECHomey.havePair@" + Address);
 
-            SOLNOTECHttp http = this.homeyLiveArea;
+            SOLNOTECHttp http = this.liveHttp;
 
             if (http == null || this.isDisposing) return false;
 
@@ -379,14 +380,14 @@ namespace SOLNOTEC.Devices {
                 return http.Status < 500 ? false : (bool?)null;
             }
 
-            List<HomeyState> states = tryBodies(s);
+            List<HomeyState> states = parseStates(s);
 
             if (states == null) return null;
 
             // The friendly name is optional; a failure there doesn't stop the login.
             tryFriendlyName(http);
             this.isConnected  = true;
-            this.isHelloDone  = true;
+            this.isLoggedIn  = true;
             this.isLinked     = true;
 
             // The device list is merged before the socket opens, so subscriptions can cover every
@@ -434,11 +435,11 @@ namespace SOLNOTEC.Devices {
             onConsole?.Invoke("SOLNOTECHomey.friendlyName");
 
             try {
-                var names = http.getString("/manager/system/name", 1);
+                var reply = http.getString("/manager/system/name", 1);
 
-                if (!http.Succeeded || String.IsNullOrEmpty(names))     return;
+                if (!http.Succeeded || String.IsNullOrEmpty(reply))     return;
 
-                JToken json = JToken.Parse(names);
+                JToken json = JToken.Parse(reply);
 
                 // Only a reply that parses to a JSON string sets the name; any other JSON clears
                 // it.
@@ -453,16 +454,16 @@ namespace SOLNOTEC.Devices {
         /// objects, or that HomeyState.parse returns null for, are skipped. Any parse failure, a
         /// null body included, returns null, which callers treat as "try again later".
         /// </summary>
-        List<HomeyState> tryBodies(String body)
+        List<HomeyState> parseStates(String body)
         {
-            onConsole?.Invoke("SOLNOTECHomey.tryBodies: " + body?.Length);
+            onConsole?.Invoke("SOLNOTECHomey.parseStates: " + body?.Length);
 
             try {
                 var l = new List<HomeyState>();
                 var j = JObject.Parse(body);
 
-                foreach (var nodeID in j.Properties()) {
-                    HomeyState state = HomeyState.parse(nodeID.Value as JObject);
+                foreach (var property in j.Properties()) {
+                    HomeyState state = HomeyState.parse(property.Value as JObject);
 
                     if (state != null) {
                         l.Add(state);
@@ -471,14 +472,14 @@ namespace SOLNOTEC.Devices {
 
                 return l;
             } catch (Exception e) {
-                onException?.Invoke("SOLNOTECHomey.tryBodies", e);
+                onException?.Invoke("SOLNOTECHomey.parseStates", e);
             }
 
             return null;
         }
 
         /// <summary>
-        /// Schedules a single retrierCache run after currentRetry seconds, then doubles the delay
+        /// Schedules a single retryLogin run after currentRetry seconds, then doubles the delay
         /// up to the maximum: 60, 120, 240, 300, 300, and so on.
         /// </summary>
         void retryLater()
@@ -488,7 +489,7 @@ namespace SOLNOTEC.Devices {
             // Only one retry timer exists at a time; a new schedule replaces the old one.
             retryTimer?.Dispose();
 
-            SOLNOTECTimer timer = new SOLNOTECTimer(retrierCache, (Double)this.currentRetry, false, false);
+            SOLNOTECTimer timer = new SOLNOTECTimer(retryLogin, this.currentRetry, false, false);
             this.retryTimer    = timer;
 
             this.currentRetry = Math.Min(SOLNOTECHomey.retryMaximum, currentRetry * 2);
@@ -499,20 +500,20 @@ namespace SOLNOTEC.Devices {
         /// client exists. Only an unreachable result (null) schedules another try; a refusal
         /// (false) ends the retries.
         /// </summary>
-        void retrierCache()
+        void retryLogin()
         {
-            onConsole?.Invoke("SOLNOTECHomey.retrierCache");
+            onConsole?.Invoke("SOLNOTECHomey.retryLogin");
 
             try {
-                lock (this.addLock) {
-                    if (this.isDisposing || this.isHelloDone || this.homeyLiveArea == null) return;
+                lock (this.linkLock) {
+                    if (this.isDisposing || this.isLoggedIn || this.liveHttp == null) return;
 
-                    bool? isYet = tryLogin();
+                    bool? loggedIn = tryLogin();
 
-                    if (!isYet.HasValue)               retryLater();
+                    if (!loggedIn.HasValue)               retryLater();
                 }
             } catch (Exception ex) {
-                onException?.Invoke("SOLNOTECHomey.retrierCache", ex);
+                onException?.Invoke("SOLNOTECHomey.retryLogin", ex);
             }
         }
 
@@ -521,7 +522,7 @@ namespace SOLNOTEC.Devices {
         /// </summary>
         List<IHomeyDevice> getCachedDevices()
         {
-            lock (this.hydrateLock) {
+            lock (this.devicesLock) {
                 return this.Devices.Values.ToList();
             }
         }
@@ -531,7 +532,7 @@ namespace SOLNOTEC.Devices {
         /// </summary>
         List<IHomeyDevice> getCachedDevices(String id)
         {
-            lock (this.hydrateLock) {
+            lock (this.devicesLock) {
                 return this.Devices.Values.Where(x => x.DeviceId == id).ToList();
             }
         }
@@ -539,8 +540,8 @@ namespace SOLNOTEC.Devices {
         void flush(List<HomeyState> states, SOLNOTECHttp http)
         {
             onConsole?.Invoke("CBHomey.flush: " + states.Count);
-            lock (this.refreshLock) {
-                if (this.homeyLiveArea != http || this.isDisposing)                             return;
+            lock (this.flushLock) {
+                if (this.liveHttp != http || this.isDisposing)                             return;
 
                 flush(states);
             }
@@ -566,7 +567,7 @@ namespace SOLNOTEC.Devices {
                 // counts as unseen, so an old cached device with that ID is marked unavailable
                 // below.
                 if (ndevs.Count == 0) {
-                    onConsole?.Invoke("SOLNOTECHomey.flush: " + state + " has caps: " + String.Join($", ", state.Capabilities));
+                    onConsole?.Invoke("SOLNOTECHomey.flush: " + state + " has caps: " + String.Join(", ", state.Capabilities));
                     continue;
                 }
 
@@ -575,7 +576,7 @@ namespace SOLNOTEC.Devices {
                     seenIDs.Add(nid);
                     IHomeyDevice odev;
 
-                    lock (this.hydrateLock) {
+                    lock (this.devicesLock) {
                         this.Devices.TryGetValue(nid, out odev);
                     }
                     if (odev != null)  {
@@ -588,7 +589,7 @@ namespace SOLNOTEC.Devices {
                                 // Removing the ID lets the replacement pass the Add check below
                                 // and be announced through onAdd again.
                                 lock(this.addedDeviceIDs) addedDeviceIDs.Remove(nid);
-                                bounce(odev);
+                                markUnavailable(odev);
                                 odev = null;
                         } else {
                             odev.Device.Address = Address;
@@ -605,11 +606,11 @@ namespace SOLNOTEC.Devices {
                         ndev.Device.onConsole   = onConsole;
                         ndev.Device.onException = onException;
 
-                        lock (this.hydrateLock) this.Devices[nid] = ndev;
+                        lock (this.devicesLock) this.Devices[nid] = ndev;
 
-                        bool readded;
-                        lock(this.addedDeviceIDs) readded = addedDeviceIDs.Add(nid);
-                        if (readded) {
+                        bool isNew;
+                        lock(this.addedDeviceIDs) isNew = addedDeviceIDs.Add(nid);
+                        if (isNew) {
                             onAdd?.Invoke(ndev.Device);
                             wasAdded = true;
                         }
@@ -626,7 +627,7 @@ namespace SOLNOTEC.Devices {
             // Devices missing from the new list are marked unavailable but not removed, so they
             // come back as the same object if they reappear.
             foreach (IHomeyDevice odev in odevs.Where(x => !seenIDs.Contains(x.Device.ID))) {
-                bounce(odev);
+                markUnavailable(odev);
             }
 
             // onEnd fires only after a pass that announced at least one new device.
@@ -637,8 +638,8 @@ namespace SOLNOTEC.Devices {
         /// Marks a device unavailable and reports it once; it does nothing if the device is already
         /// unavailable, so repeated calls make no repeated updates.
         /// </summary>
-        void bounce(IHomeyDevice dev) {
-            onConsole?.Invoke($"SOLNOTECHomey.bounce offline: {dev.Device.ID} {dev.Device.isAvailable}");
+        void markUnavailable(IHomeyDevice dev) {
+            onConsole?.Invoke($"SOLNOTECHomey.markUnavailable offline: {dev.Device.ID} {dev.Device.isAvailable}");
             if (!dev.Device.isAvailable)                                   return;
             dev.Device.isAvailable = false;
             onUpdate?.Invoke(dev.Device);
@@ -658,7 +659,7 @@ namespace SOLNOTEC.Devices {
 
             IHomeyDevice hdev;
 
-            lock (this.hydrateLock) {
+            lock (this.devicesLock) {
                 this.Devices.TryGetValue(device.Device.ID, out hdev);
             }
 
@@ -705,7 +706,7 @@ namespace SOLNOTEC.Devices {
 
                 if (http.Status == 401 || http.Status == 403) { onInvalidToken?.Invoke(); }
 
-                String message = http.Answered ? $"status " + http.Status : http.NoAnswerReason;
+                String message = http.Answered ? "status " + http.Status : http.NoAnswerReason;
 
                 onError?.Invoke($"SOLNOTECHomey.todoSetState: {hc.capability}/{hc.deviceId} {message}");
             } catch (Exception e) {
@@ -743,7 +744,7 @@ namespace SOLNOTEC.Devices {
                 if (this.isDisposing) { io.Dispose(); return; }
 
                 this.socketObject = io;
-                pipeSID = String.Empty;
+                clientNamespace = String.Empty;
             }
 
             io.Link($"http://{this.Address}", String.Empty);
@@ -765,15 +766,15 @@ namespace SOLNOTEC.Devices {
             io.EmitTo("/api", "bootstrap", (data) => this.loginCB(data), new Object[1] { args });
         }
 
-        void todoJoined(SOLNOTECSocketIO io, String fullSID) {
-            onConsole?.Invoke("SOLNOTECHomey.todoJoined: " + fullSID);
+        void todoJoined(SOLNOTECSocketIO io, String ns) {
+            onConsole?.Invoke("SOLNOTECHomey.todoJoined: " + ns);
 
             lock(this.socketLock) {
                 if (io != this.socketObject)         return;
-                this.pipeSID = fullSID;
+                this.clientNamespace = ns;
             }
 
-            lock(this.unsyncSet)                   unsyncSet.Clear();
+            lock(this.subscribedUris)                   subscribedUris.Clear();
 
             beginProcess();
         }
@@ -799,29 +800,29 @@ namespace SOLNOTEC.Devices {
         {
             onConsole?.Invoke("SOLNOTECHomey.todoResync.onReady");
             SOLNOTECSocketIO io;
-            String seq;
+            String ns;
 
             lock (this.socketLock) {
                 io  = this.socketObject;
-                seq = this.pipeSID;
+                ns = this.clientNamespace;
             }
 
-            if (io == null || seq == String.Empty) return;
+            if (io == null || ns == String.Empty) return;
 
-            var updateSet = new HashSet<String>() { managerUri };
+            var uris = new HashSet<String>() { managerUri };
 
             List<IHomeyDevice> hdevs = getCachedDevices();
             foreach (IHomeyDevice hdev in hdevs) {
-                updateSet.Add(managerUri + "/device/" + hdev.DeviceId);
+                uris.Add(managerUri + "/device/" + hdev.DeviceId);
             }
 
-            lock(this.unsyncSet) {
-                updateSet.ExceptWith(unsyncSet);
-                unsyncSet.UnionWith(updateSet);
+            lock(this.subscribedUris) {
+                uris.ExceptWith(subscribedUris);
+                subscribedUris.UnionWith(uris);
             }
 
-            foreach (String uri in updateSet) {
-                io.EmitTo(seq, "subscribe", (data) => this.resyncCB(data), new Object[1] { uri });
+            foreach (String uri in uris) {
+                io.EmitTo(ns, "subscribe", (data) => this.resyncCB(data), new Object[1] { uri });
             }
         }
 
@@ -843,19 +844,19 @@ namespace SOLNOTEC.Devices {
                 if (this.isDisposing) return;
 
                 foreach (IHomeyDevice dev in getCachedDevices()) {
-                    bounce(dev);
+                    markUnavailable(dev);
                 }
 
-                lock (this.unsyncSet) {
-                    unsyncSet.Clear();
+                lock (this.subscribedUris) {
+                    subscribedUris.Clear();
                 }
 
                 // Checked again because the socket may have been replaced since the first check.
                 lock (this.socketLock) {
                     if (io != this.socketObject) return;
 
-                    recheckTimer?.Dispose();
-                    recheckTimer = new SOLNOTECTimer(() => refreshLater(io), seconds, false, false);
+                    reopenTimer?.Dispose();
+                    reopenTimer = new SOLNOTECTimer(() => reopenSocket(io), seconds, false, false);
                 }
             } catch(Exception e) {
                 onException?.Invoke("SOLNOTECHomey.todoClosed", e);
@@ -863,14 +864,14 @@ namespace SOLNOTEC.Devices {
         }
 
         /// <summary>
-        /// Reopens the same socket object, so its handlers still match socketObject; pipeSID is
-        /// cleared so no subscriptions are sent before the next join.
+        /// Reopens the same socket object, so its handlers still match socketObject;
+        /// clientNamespace is cleared so no subscriptions are sent before the next join.
         /// </summary>
-        void refreshLater(SOLNOTECSocketIO io) {
+        void reopenSocket(SOLNOTECSocketIO io) {
             lock (this.socketLock) {
                 if (this.isDisposing || io != this.socketObject) return;
 
-                this.pipeSID   = String.Empty;
+                this.clientNamespace   = String.Empty;
             }
 
             io.Link($"http://{this.Address}", String.Empty);
@@ -912,7 +913,7 @@ namespace SOLNOTEC.Devices {
                     // A create for an ID that is already cached first marks those devices
                     // unavailable; the refetch below then adds the device or brings it back.
                     if (evt == "device.create" && id != String.Empty) {
-                        foreach (IHomeyDevice hdev in getCachedDevices(id)) bounce(hdev);
+                        foreach (IHomeyDevice hdev in getCachedDevices(id)) markUnavailable(hdev);
                     }
                     if (evt == "device.update" && id != String.Empty) {
                         updateDevice(getCachedDevices(id), HomeyState.parse(jDevice));
@@ -960,7 +961,7 @@ namespace SOLNOTEC.Devices {
                 }
 
                 if (evt == "device.delete") {
-                    foreach (IHomeyDevice hdev in hdevs) bounce(hdev);
+                    foreach (IHomeyDevice hdev in hdevs) markUnavailable(hdev);
                 }
             } catch (Exception e) {
                 onException?.Invoke("SOLNOTECHomey.todoProcessUpdate", e);
@@ -1003,19 +1004,19 @@ namespace SOLNOTEC.Devices {
             if (this.isDisposing) return;
             String s = http.getString("/manager/devices/device", 1);
 
-            List<HomeyState> states = http.Succeeded ? tryBodies(s) : null;
+            List<HomeyState> states = http.Succeeded ? parseStates(s) : null;
 
             if (states == null) {
                 onError?.Invoke("SOLNOTECHomey.processUpdate: " + (http.Answered ? $"status {http.Status}" : http.NoAnswerReason) + " and will requeue.");
 
-                if (http != this.homeyLiveArea)  return;
+                if (http != this.liveHttp)  return;
 
-                refreshTimer?.Dispose();
-                refreshTimer = new SOLNOTECTimer(doQueue, SOLNOTECHomey.reopenSeconds, false, false);
+                refetchTimer?.Dispose();
+                refetchTimer = new SOLNOTECTimer(doQueue, SOLNOTECHomey.reopenSeconds, false, false);
                 return;
             }
 
-            if (http != this.homeyLiveArea)     return;
+            if (http != this.liveHttp)     return;
             this.isConnected  = true;
             flush(states, http);
         }
