@@ -586,7 +586,7 @@ public class HomeyLight : SOLNOTECLightDevice, IHomeyDevice
 		// light_mode is switched to "temperature" before the value is written, but only when the
 		// device has that capability.
 		if (State.has("light_mode")) Owner.set(this, "light_mode", "temperature");
-		Owner.set(this, "light_temperature", hpp(), tt());
+		Owner.set(this, "light_temperature", temperatureFraction(), tt());
 	}
 
 	public override void setTV()
@@ -618,7 +618,7 @@ public class HomeyLight : SOLNOTECLightDevice, IHomeyDevice
 		if (withLevel && I > 0) setI();
 	}
 
-	private double hpp()
+	private double temperatureFraction()
 	{
 		// The inverse of update's mapping, with T first clamped to the cct range: 4250 gives (6500
 		// - 4250) / 4500 = 0.5, and 1500 is raised to 2000, giving 1.

@@ -63,7 +63,7 @@ namespace SOLNOTEC.Devices
 
         public void update()
         {
-            onConsole?.Invoke(opHomeyMediaUpdateFailed + ID);
+            onConsole?.Invoke(opHomeyMediaUpdate + ID);
             try
             {
                 HomeyDevice.available(this, Owner, State);
@@ -86,7 +86,7 @@ namespace SOLNOTEC.Devices
             {
                 // A failure keeps the fields already assigned in this pass, and lastSeen is not
                 // refreshed because it is set last.
-                onException?.Invoke(opHomeyMediaUpdateFailed + ID, e);
+                onException?.Invoke(opHomeyMediaUpdate + ID, e);
             }
         }
 

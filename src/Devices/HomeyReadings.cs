@@ -165,7 +165,7 @@ namespace SOLNOTEC.Devices
 
         public void update()
         {
-            onConsole?.Invoke(opHomeyReadingsUpdateFailed + ID);
+            onConsole?.Invoke(opHomeyReadingsUpdate + ID);
             try
             {
                 HomeyDevice.available(this, Owner, State);
@@ -254,7 +254,7 @@ namespace SOLNOTEC.Devices
             {
                 // An exception aborts the rest of the pass, but readings assigned before it keep
                 // their new values.
-                onException?.Invoke(opHomeyReadingsUpdateFailed + ID, e);
+                onException?.Invoke(opHomeyReadingsUpdate + ID, e);
             }
         }
 

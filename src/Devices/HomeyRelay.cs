@@ -45,7 +45,7 @@ namespace SOLNOTEC.Devices
             }
             // The tap and valve classes, and also the generic other class, are all treated as
             // valves.
-            setValve(state.isClass(opHomeyCGTap, opHomeyCGValve, opHomeyClsOther));
+            setValve(state.isClass(opHomeyClsTap, opHomeyClsValve, opHomeyClsOther));
             setCategory(state.isClass(opHomeyClsSensorContact) ? SOLNOTECSwitchCat.sensor : SOLNOTECSwitchCat.null_);
             // The relay is writable unless the state marks this capability as not setable.
             isReadOnly = !state.isSetable(capability);

@@ -70,8 +70,8 @@ namespace SOLNOTEC.Devices
         // Relay
         public const string opDeviceColon = ":";
         public const string opHomeyClsOther = "other";
-        public const string opHomeyCGTap = "tap";
-        public const string opHomeyCGValve = "valve";
+        public const string opHomeyClsTap = "tap";
+        public const string opHomeyClsValve = "valve";
         public const string opHomeyClsSensorContact = "sensor";
 
         // Media
@@ -93,14 +93,14 @@ namespace SOLNOTEC.Devices
         public const string opComma = ",";
 
         // Log lines
-        public const string opHomeyReadingsUpdateFailed = "[Homey]HomeyReadings: update ";
+        public const string opHomeyReadingsUpdate = "[Homey]HomeyReadings: update ";
         public const string opHomeyReadingsSameAs = "[Homey]HomeyReadings: sameAs ";
         public const string opHomeyReadingsKey = "[Homey]HomeyReadings: key ";
         public const string opHomeyReadingsMeasure = "[Homey]HomeyReadings: measure ";
         public const string opHomeyReadingsMeasureOf = " of ";
         public const string opHomeySensorUpdateFailed = "[Homey]HomeySensor: update ";
         public const string opRelayUpdate = ": update ";
-        public const string opHomeyMediaUpdateFailed = "[Homey]HomeyMediaPlayer: update ";
+        public const string opHomeyMediaUpdate = "[Homey]HomeyMediaPlayer: update ";
         public const string opHomeyMediaSetPlay = "[Homey]HomeyMediaPlayer: setPlay ";
         public const string opHomeyMediaSetPause = "[Homey]HomeyMediaPlayer: setPause ";
         public const string opHomeyMediaSetNext = "[Homey]HomeyMediaPlayer: setNext ";

@@ -55,7 +55,7 @@ namespace SOLNOTEC.Devices
 		public HomeyState State { get { return _state; } private set { _state = value; } }
 		public SOLNOTECBaseDevice Device { get { return this; } }
 
-		private bool _is_legacy_fan()
+		private bool isLegacyOnOff()
 		{
 			return
 				!State.has("operation_mode")
@@ -77,7 +77,7 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("ONCONSOLE HomeyThermostat.Load " + ID);
 			modes = new Dictionary<string, string>();
 			fanModes = new Dictionary<string, string>();
-			if(_is_legacy_fan())
+			if(isLegacyOnOff())
 			{
 				modes["Off"] = "off";
 				modes["Auto"] = "auto";
@@ -100,7 +100,7 @@ namespace SOLNOTEC.Devices
 				}
 			}
 		}
-		static private string _friendly(Dictionary<string,string> modes, string key)
+		static private string friendlyMode(Dictionary<string,string> modes, string key)
 		{
 			if(string.IsNullOrEmpty(key))
 			{
@@ -116,12 +116,12 @@ namespace SOLNOTEC.Devices
 				HomeyDevice.available(this, Owner, State);
 
 				var state
-					= _is_legacy_fan()
+					= isLegacyOnOff()
 					? ((State.getBool("onoff") == false) ? "off"
 						: "auto")
 					: (State.getString("operation_mode") ?? ((modes.Count == 0) ? "auto" : string.Empty));
 				isOn = (state != "off");
-				currentMode = _friendly(modes, state);
+				currentMode = friendlyMode(modes, state);
 				var temp = State.getDouble(
 					"measure_temperature",
 					"value"
@@ -164,7 +164,7 @@ namespace SOLNOTEC.Devices
 			{
 				return;
 			}
-			if(_is_legacy_fan())
+			if(isLegacyOnOff())
 			{
 				Owner.set(this, "onoff", sendMode != "off");
 				return;
