@@ -34,53 +34,53 @@ namespace SOLNOTEC.License
 			_isDisposed = true;
 			_polling?.Dispose();
 			_debugFlag?.Dispose();
-			_debugOneFlag?.Dispose();
+			_debugAllFlag?.Dispose();
 			Logger?.Stop();
 		}
 		public void Start()
 		{
-			var added = _assembly.GetName().Name;
+			var assemblyName = _assembly.GetName().Name;
 			_driverVersion = SOLNOTECLicenseFiles.driverVersion(_assembly);
 			if(_driverVersion == string.Empty)
 			{ _driverVersion = "0.0"; }
-			onConsole?.Invoke("SOLNOTECDebugSwitch.Start added=" + added + "");
+			onConsole?.Invoke("SOLNOTECDebugSwitch.Start added=" + assemblyName + "");
 			if(_atStart)
 			{
 				CrestronConsole.PrintLine(_module + " " + driverVersion + " debug");
 			}
-			_debugFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, added);
-			_debugOneFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, SOLNOTECLicensePaths.cAll);
-			foreach(var a in new SOLNOTECFileFlag[] { _debugFlag, _debugOneFlag })
+			_debugFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, assemblyName);
+			_debugAllFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, SOLNOTECLicensePaths.cAll);
+			foreach(var flag in new SOLNOTECFileFlag[] { _debugFlag, _debugAllFlag })
 			{
-				a.onException = _onExceptionA;
-				a.onChanged = _onChangedA;
-				a.Start();
+				flag.onException = _onFlagException;
+				flag.onChanged = _onFlagChanged;
+				flag.Start();
 			}
 			if(alsoOn == null) { return; }
 			_polling = new SOLNOTECPolling();
 			_polling.lowPriority = false;
-			_polling.onException = _onExceptionB;
-			_polling.onTimedout = _onTimedoutA;
+			_polling.onException = _onPollingException;
+			_polling.onTimedout = _pollAlsoOn;
 			_polling.Start(30);
-			_onTimedoutA();
+			_pollAlsoOn();
 		}
-		void _onTimedoutA()
+		void _pollAlsoOn()
 		{
 			if(_isDisposed) { return; }
 			var also = false;
 			try { also = alsoOn?.Invoke() ?? false; }
-			catch(Exception ex) { onException?.Invoke("SOLNOTECDebugSwitch._onTimedoutA", ex); }
+			catch(Exception ex) { onException?.Invoke("SOLNOTECDebugSwitch._pollAlsoOn", ex); }
 			if(also == _alsoOn) { return; }
 			_alsoOn = also;
-			_onChangedA();
+			_checkIsOn();
 		}
 		public void Log(string message)
 		{
 			Logger.Log(message);
 		}
-		void _onChangedA()
+		void _checkIsOn()
 		{
-			onConsole?.Invoke("SOLNOTECDebugSwitch._onChangedA");
+			onConsole?.Invoke("SOLNOTECDebugSwitch._checkIsOn");
 			if(_isDisposed)
 			{ return; }
 			bool isOn;
@@ -88,7 +88,7 @@ namespace SOLNOTEC.License
 			{
 				isOn = (_atStart || _alsoOn)
 					|| (_debugFlag?.isSet == true)
-					|| (_debugOneFlag?.isSet == true);
+					|| (_debugAllFlag?.isSet == true);
 				if(isOn == this.isOn) { return; }
 				CrestronConsole.PrintLine(
 					_module + " "
@@ -106,16 +106,16 @@ namespace SOLNOTEC.License
 			Logger.Start();
 			if(Logger.displayMessage == null)
 			{
-				Logger.displayMessage = _displayMessageA;
+				Logger.displayMessage = _displayMessage;
 			}
 		}
-		void _onExceptionA(string where, Exception thrown)
+		void _onFlagException(string where, Exception thrown)
 		{ onException?.Invoke(where, thrown); }
-		void _onChangedA(bool isSet)
-		{ _onChangedA(); }
-		void _onExceptionB(string where,Exception thrown)
+		void _onFlagChanged(bool isSet)
+		{ _checkIsOn(); }
+		void _onPollingException(string where,Exception thrown)
 		{ onException?.Invoke(where, thrown); }
-		void _displayMessageA(string message)
+		void _displayMessage(string message)
 		{
 			CrestronConsole.PrintLine(
 				_module
@@ -129,7 +129,7 @@ namespace SOLNOTEC.License
 		private string _module;
 		private bool _atStart;
 		private SOLNOTECFileFlag _debugFlag;
-		private SOLNOTECFileFlag _debugOneFlag;
+		private SOLNOTECFileFlag _debugAllFlag;
 		private SOLNOTECPolling _polling;
 		private bool _alsoOn;
 		private bool _isDisposed;
