@@ -145,7 +145,7 @@ public class HomeyAlarm : SOLNOTECSecuritySystemDevice, IHomeyDevice
 	/// <summary>Homey holds one arm level at a time; mode is ignored.</summary>
 	private void SetArmingMode(SOLNOTECSecuritySystemArmingOperation operation, string mode)
 	{
-		onConsole?.Invoke(string.Format("[Homey]HomeyAlarm '{0}'SetArmingMode {1}", ID, operation.ToString()));
+		onConsole?.Invoke(string.Format("[Homey]HomeyAlarm '{0}'SetArmingMode {1}", ID, operation));
 		// Away, and any operation not listed here, falls through to the default "armed" write.
 		switch (operation)
 		{
@@ -622,7 +622,7 @@ public class HomeyLight : SOLNOTECLightDevice, IHomeyDevice
 	{
 		// The inverse of update's mapping, with T first clamped to the cct range: 4250 gives (6500
 		// - 4250) / 4500 = 0.5, and 1500 is raised to 2000, giving 1.
-		double k = Math.Min(Math.Max((double)T, cct.min), cct.max);
+		double k = Math.Min(Math.Max(T, cct.min), cct.max);
 		return Math.Round((defaultCool - k) / (defaultCool - defaultWarm), 3);
 	}
 }

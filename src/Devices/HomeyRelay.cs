@@ -133,7 +133,7 @@ namespace SOLNOTEC.Devices
         protected virtual bool? onState()
         {
             // A null capability gives null, which update treats as no change.
-            return Capability != null ? State.getBool(Capability) : (bool?)null;
+            return Capability != null ? State.getBool(Capability) : null;
         }
 
 

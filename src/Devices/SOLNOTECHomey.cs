@@ -489,8 +489,7 @@ namespace SOLNOTEC.Devices {
             // Only one retry timer exists at a time; a new schedule replaces the old one.
             retryTimer?.Dispose();
 
-            SOLNOTECTimer timer = new SOLNOTECTimer(retryLogin, this.currentRetry, false, false);
-            this.retryTimer    = timer;
+            this.retryTimer = new SOLNOTECTimer(retryLogin, this.currentRetry, false, false);
 
             this.currentRetry = Math.Min(SOLNOTECHomey.retryMaximum, currentRetry * 2);
         }
